@@ -49,7 +49,7 @@ namespace Microsoft.Maui.ApplicationModel
             if (missing.Length == 0) return PermissionStatus.Granted;
             if (!missing.All(Phone.Declares) || missing.Any(p => phone.Refusals.GetValueOrDefault(p) >= 2))
                 return PermissionStatus.Denied;
-            var answer = await phone.PromptAsync("Autoriser l'accès ?", string.Join(", ", missing), "Autoriser", "Refuser");
+            var answer = await phone.PromptAsync($"Autoriser l'accès : {string.Join(", ", missing.Select(p => p[(p.LastIndexOf('.') + 1)..]))} ?", null, "Autoriser", "Refuser");
             if (answer == "Autoriser")
             {
                 phone.Granted.UnionWith(missing);

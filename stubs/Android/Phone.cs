@@ -75,6 +75,8 @@ public sealed class Phone
     /// <summary>Loads a phone from device.json text (null: an empty phone) with its storage folder.</summary>
     public static Phone Load(string? json, string? storage = null)
     {
+        foreach (var service in Current.Services.Values.ToArray())
+            Run(() => { Current.StopService(service); return 0; });
         var phone = json is null ? new Phone() : JsonSerializer.Deserialize<Phone>(json, _json)!;
         phone.Storage = Directory.CreateDirectory(storage ?? Path.Combine(Path.GetTempPath(), "phone-" + Guid.NewGuid())).FullName;
         phone.LastKnown ??= phone.Position;
@@ -133,7 +135,7 @@ public sealed class Phone
     public void Answer(string answer) => _answers.Writer.TryWrite(answer);
     public async Task<string> PromptAsync(string title, string? message, params string[] choices)
     {
-        lock (Prompts) Prompts.Add(title);
+        lock (Prompts) Prompts.Add($"{title} > {string.Join(" | ", choices)}");
         Console.WriteLine($"\n=== {title} ===\n{(message is null ? "" : message + "\n")}> {string.Join(" | ", choices)}");
         var answer = await _answers.Reader.ReadAsync();
         Console.WriteLine($"< {answer}");
