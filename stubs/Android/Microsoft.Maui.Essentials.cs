@@ -51,13 +51,11 @@ namespace Microsoft.Maui.ApplicationModel
                 return PermissionStatus.Denied;
             var answer = await phone.PromptAsync($"Autoriser l'accès : {string.Join(", ", missing.Select(p => p[(p.LastIndexOf('.') + 1)..]))} ?", null, "Autoriser", "Refuser");
             if (answer == "Autoriser")
-            {
                 phone.Granted.UnionWith(missing);
-                return PermissionStatus.Granted;
-            }
-            if (answer == "Refuser")
+            else if (answer == "Refuser")
                 foreach (var p in missing) phone.Refusals[p] = phone.Refusals.GetValueOrDefault(p) + 1;
-            return PermissionStatus.Denied;
+            phone.SavePermissions();
+            return answer == "Autoriser" ? PermissionStatus.Granted : PermissionStatus.Denied;
         }
 
         public abstract class BasePermission

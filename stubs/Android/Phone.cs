@@ -82,6 +82,12 @@ public sealed class Phone
         phone.LastKnown ??= phone.Position;
         if (File.Exists(phone.PrefsFile))
             phone._prefs = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(phone.PrefsFile))!;
+        if (File.Exists(phone.PermissionsFile))
+        {
+            var saved = JsonSerializer.Deserialize<SavedPermissions>(File.ReadAllText(phone.PermissionsFile))!;
+            phone.Granted.UnionWith(saved.Granted);
+            foreach (var (permission, count) in saved.Refusals) phone.Refusals[permission] = count;
+        }
         Current = phone;
         Microsoft.Maui.IPlatformApplication.Current = null;
         Microsoft.Maui.ApplicationModel.Platform.CurrentActivity = null;
@@ -112,6 +118,9 @@ public sealed class Phone
     public string DataDir => Directory.CreateDirectory(Path.Combine(Storage, "files")).FullName;
     public string CacheDir => Directory.CreateDirectory(Path.Combine(Storage, "cache")).FullName;
     string PrefsFile => Path.Combine(Storage, "shared_prefs.json");
+    string PermissionsFile => Path.Combine(Storage, "permissions.json");
+    sealed record SavedPermissions(HashSet<string> Granted, Dictionary<string, int> Refusals);
+    public void SavePermissions() => File.WriteAllText(PermissionsFile, JsonSerializer.Serialize(new SavedPermissions(Granted, Refusals)));
 
     public static XDocument Manifest { get; } = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
     public static string? ManifestValue(string element, string attribute)

@@ -16,13 +16,11 @@ var activity = Phone.Launch<MainApplication, MainActivity>();
 var page = (WebView)activity.ContentView!;
 
 string? line;
-while ((line = Console.ReadLine()) is not null)
+while ((line = Console.ReadLine()) is not null && line.Trim() != "quit")
 {
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     switch (words.FirstOrDefault())
     {
-        case "quit":
-            return 0;
         case "js":
             var result = await page.RunPageScriptAsync(line.Trim()[2..]);
             Console.WriteLine("= " + (result ?? "undefined"));
@@ -46,4 +44,5 @@ while ((line = Console.ReadLine()) is not null)
             break;
     }
 }
+await Phone.SettleAsync();
 return 0;
