@@ -36,7 +36,7 @@ static class Harness
     public static MainActivity Launch() => Phone.Launch<MainApplication, MainActivity>();
 
     /// <summary>A launch whose consent was refused before: the Passenger page with its bridge, no prompt.</summary>
-    public static async Task<WebView> PageAsync(Phone phone)
+    public static async Task<WebView> PageAsync()
     {
         ConsentStore.IsGranted = false;
         var page = (WebView)Launch().ContentView!;
@@ -62,10 +62,5 @@ static class Harness
         using var db = new SQLiteConnection(NetScanCollector.CheminBase);
         db.CreateTable<NetworkSample>();
         return db.Table<NetworkSample>().ToList();
-    }
-
-    public static void Answer(this Phone phone, params string[] answers)
-    {
-        foreach (var answer in answers) phone.Answer(answer);
     }
 }

@@ -19,7 +19,8 @@ public class PassengerPageTests
     [Fact]
     public async Task Setup_UserAgentSuffixOnce_RunsJavaScript_AllowsGeolocationPrompt()
     {
-        var page = await PageAsync(Fresh());
+        Fresh();
+        var page = await PageAsync();
         PassengerWebViewSetup.Apply(page);
         var callback = new Callback();
         page.WebChromeClient!.OnGeolocationPermissionsShowPrompt("https://passager", callback);
@@ -34,7 +35,7 @@ public class PassengerPageTests
     public async Task GetCurrentPosition_Success_Refused_MaximumAge_Timeout()
     {
         var phone = Fresh();
-        var page = await PageAsync(phone);
+        var page = await PageAsync();
         phone.Answer("Refuser");
         await page.RunPageScriptAsync(Position + ");");
         Assert.Equal("{\"code\":1}", await PageValueAsync(page, "r"));
@@ -56,7 +57,7 @@ public class PassengerPageTests
     public async Task WatchPosition_SharesOneListening_UntilBothCleared_LocationOffGivesCode2()
     {
         var phone = Fresh(Device, LocationPermissions);
-        var page = await PageAsync(phone);
+        var page = await PageAsync();
         await page.RunPageScriptAsync("var a = [], b = []; var w1 = navigator.geolocation.watchPosition(p => a.push(p.coords.latitude), e => a.push(e.code));"
             + "var w2 = navigator.geolocation.watchPosition(p => b.push(p.coords.latitude), e => b.push(e.code));");
         await Until(() => Geolocation.Default.IsListeningForeground);
@@ -78,7 +79,7 @@ public class PassengerPageTests
     public async Task CameraRequest_GrantedOrDenied_OtherResourceGranted()
     {
         var phone = Fresh();
-        var page = await PageAsync(phone);
+        var page = await PageAsync();
         phone.Answer("Refuser", "Autoriser");
 
         Assert.False(await page.RequestMediaAsync(PermissionRequest.ResourceVideoCapture));
@@ -91,7 +92,7 @@ public class PassengerPageTests
     public async Task FileInput_AsksCameraFirst_ThenPhotoReachesPage_CancelGivesNull()
     {
         var phone = Fresh();
-        var page = await PageAsync(phone);
+        var page = await PageAsync();
         phone.Answer("Autoriser", "Annuler");
         Assert.Null(await page.TapFileInputAsync());
         Assert.Equal(["Autoriser l'accès : CAMERA ? > Autoriser | Refuser", "Choisir une photo > CHEMIN d'un fichier | Annuler"], phone.Prompts);

@@ -130,7 +130,7 @@ public class WebView(Context context) : View(context)
         try
         {
             var value = _page.Evaluate(code);
-            return value.IsUndefined() ? null : new Jint.Native.Json.JsonSerializer(_page).Serialize(value).ToString();
+            return value.IsUndefined() ? null : Json(_page, value);
         }
         catch (Exception ex)
         {
@@ -138,6 +138,8 @@ public class WebView(Context context) : View(context)
             return null;
         }
     }
+
+    static string Json(Engine engine, JsValue value) => new Jint.Native.Json.JsonSerializer(engine).Serialize(value).ToString();
 
     Engine NewPage()
     {
@@ -147,7 +149,7 @@ public class WebView(Context context) : View(context)
         var console = new JsObject(engine);
         console.Set("log", new ClrFunction(engine, "log", (_, args) =>
         {
-            Phone.Print("[Page] console : " + string.Join(" ", args.Select(a => a.IsString() ? a.AsString() : new Jint.Native.Json.JsonSerializer(engine).Serialize(a).ToString())));
+            Phone.Print("[Page] console : " + string.Join(" ", args.Select(a => a.IsString() ? a.AsString() : Json(engine, a))));
             return JsValue.Undefined;
         }));
         engine.SetValue("console", console);

@@ -15,14 +15,12 @@ namespace AndroidX.Core.Content
 
     public class FileProvider : Java.Lang.Object
     {
-        static readonly System.Xml.Linq.XNamespace A = "http://schemas.android.com/apk/res/android";
-
         // content://<autorité>/<nom du chemin>/<fichier>, pour les seuls dossiers déclarés dans file_paths.xml.
         public static Android.Net.Uri GetUriForFile(Context context, string authority, Java.IO.File file)
         {
-            var provider = Phone.Manifest.Descendants("provider").FirstOrDefault(p => (string?)p.Attribute(A + "authorities") == authority)
+            var provider = Phone.Manifest.Descendants("provider").FirstOrDefault(p => (string?)p.Attribute(Phone.A + "authorities") == authority)
                 ?? throw new Java.Lang.IllegalArgumentException("Couldn't find meta-data for provider with authority " + authority);
-            var paths = Phone.Resource((string)provider.Descendants("meta-data").Single().Attribute(A + "resource")!);
+            var paths = Phone.Resource((string)provider.Descendants("meta-data").Single().Attribute(Phone.A + "resource")!);
             foreach (var entry in paths.Root!.Elements())
             {
                 var root = entry.Name.LocalName switch { "cache-path" => Phone.Current.CacheDir, "files-path" => Phone.Current.DataDir, _ => null };

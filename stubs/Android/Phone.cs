@@ -36,7 +36,7 @@ public sealed class Phone
     static readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
     static readonly BlockingCollection<Action> _queue = new();
     static readonly Thread _main = new(Loop) { IsBackground = true, Name = "main" };
-    static XNamespace A => "http://schemas.android.com/apk/res/android";
+    internal static XNamespace A => "http://schemas.android.com/apk/res/android";
 
     public static Phone Current { get; private set; } = new();
 
@@ -141,7 +141,10 @@ public sealed class Phone
     }
 
     // La main de l'utilisateur : chaque question affichée prend la réponse suivante.
-    public void Answer(string answer) => _answers.Writer.TryWrite(answer);
+    public void Answer(params string[] answers)
+    {
+        foreach (var answer in answers) _answers.Writer.TryWrite(answer);
+    }
     public async Task<string> PromptAsync(string title, string? message, params string[] choices)
     {
         lock (Prompts) Prompts.Add($"{title} > {string.Join(" | ", choices)}");
