@@ -9,7 +9,7 @@ using System.Runtime.Versioning;
 namespace Welberio.SuperApp.Maui.Platforms.Android;
 
 /// <summary>
-/// Configure la WebView du Passager : debug, JavaScript, géolocalisation,
+/// Configure la WebView du Passager : debug (build Debug seulement), JavaScript, géolocalisation,
 /// permissions caméra/micro et sélection de fichiers.
 /// </summary>
 public static class PassengerWebViewSetup
@@ -33,7 +33,9 @@ public static class PassengerWebViewSetup
 
         if (!_debuggingEnabled)
         {
+#if DEBUG
             WebView.SetWebContentsDebuggingEnabled(true);
+#endif
             _debuggingEnabled = true;
         }
 
