@@ -76,6 +76,19 @@ public class PassengerPageTests
     }
 
     [Fact]
+    public async Task WatchClearedWhilePermissionPending_NeverListens()
+    {
+        var phone = Fresh();
+        var page = await PageAsync();
+        await page.RunPageScriptAsync("var w = navigator.geolocation.watchPosition(p => 0);");
+        await Until(() => phone.Prompts.Count == 1);
+        await page.RunPageScriptAsync("navigator.geolocation.clearWatch(w);");
+        phone.Answer("Autoriser");
+        await Phone.SettleAsync();
+        Assert.False(Geolocation.Default.IsListeningForeground);
+    }
+
+    [Fact]
     public async Task CameraRequest_GrantedOrDenied_OtherResourceGranted()
     {
         var phone = Fresh();

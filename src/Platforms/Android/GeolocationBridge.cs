@@ -183,13 +183,14 @@ public sealed class GeolocationBridge : Java.Lang.Object
     {
         try
         {
+            // Inscrit avant la demande : un clearWatch pendant celle-ci le retire bien.
+            lock (_verrou) _suivis.Add(id);
             if (!await PermissionFlow.EnsureLocationAsync())
             {
+                lock (_verrou) _suivis.Remove(id);
                 Repondre(id, true, PermissionRefusee, "Localisation refusée.");
                 return;
             }
-
-            lock (_verrou) _suivis.Add(id);
 
             // Amorce immédiate avec la dernière position connue : le Passager ne reste
             // pas muet le temps que le premier fix arrive.
@@ -214,7 +215,7 @@ public sealed class GeolocationBridge : Java.Lang.Object
     {
         lock (_verrou)
         {
-            if (_ecouteDemarree) return;
+            if (_ecouteDemarree || _suivis.Count == 0) return;
             _ecouteDemarree = true;
         }
 
