@@ -233,6 +233,8 @@ public sealed class GeolocationBridge : Java.Lang.Object
         catch (Exception ex)
         {
             lock (_verrou) _ecouteDemarree = false;
+            Geolocation.Default.LocationChanged -= SurPosition;
+            Geolocation.Default.ListeningFailed -= SurEchecEcoute;
             DiffuserErreur(PositionIndisponible, ex.Message);
         }
     }
@@ -265,6 +267,8 @@ public sealed class GeolocationBridge : Java.Lang.Object
     static void SurEchecEcoute(object? sender, GeolocationListeningFailedEventArgs e)
     {
         lock (_verrou) _ecouteDemarree = false;
+        Geolocation.Default.LocationChanged -= SurPosition;
+        Geolocation.Default.ListeningFailed -= SurEchecEcoute;
         DiffuserErreur(PositionIndisponible, e.Error.ToString());
     }
 
