@@ -48,6 +48,7 @@ public class NetScanForegroundService : Service
             // récepteur en arrière-plan (ex. BootCompletedReceiver) :
             // ForegroundServiceStartNotAllowedException. Arrêt propre plutôt qu'un
             // plantage.
+            StopCollecting();
             return StartCommandResult.NotSticky;
         }
         return StartCommandResult.Sticky;
