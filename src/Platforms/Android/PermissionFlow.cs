@@ -282,11 +282,9 @@ public static class PermissionFlow
     /// </summary>
     public static Task<bool> EnsureLocationAsync()
     {
-        return RequestAsync();
-
         // Unlike RequestLocationAsync, this goes through DemanderAsync, so it runs on the main
         // thread and turns exceptions into false.
-        static Task<bool> RequestAsync() => DemanderAsync<Permissions.LocationWhenInUse>();
+        return DemanderAsync<Permissions.LocationWhenInUse>();
     }
 
     /// <summary>
@@ -362,7 +360,7 @@ public static class PermissionFlow
 
     private static void Log(string message)
     {
-        global::Android.Util.Log.Info("WELBERIO", $"[PermissionFlow] {message}");
+        global::Android.Util.Log.Info(LogcatLoggerProvider.Tag, $"[PermissionFlow] {message}");
     }
 
     private static Task<bool> AskConsentAsync(Activity activity)
