@@ -3,8 +3,6 @@ using Android.Provider;
 using Android.Webkit;
 using Microsoft.Maui.ApplicationModel;
 using AndroidX.Core.Content;
-using FileProvider = AndroidX.Core.Content.FileProvider;
-using System.Runtime.Versioning;
 
 namespace Welberio.SuperApp.Maui.Platforms.Android;
 
@@ -164,7 +162,7 @@ public static class PassengerWebViewSetup
         {
             try
             {
-                if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(activity, global::Android.Manifest.Permission.Camera)
+                if (ContextCompat.CheckSelfPermission(activity, global::Android.Manifest.Permission.Camera)
                     != global::Android.Content.PM.Permission.Granted)
                 {
                     AndroidX.Core.App.ActivityCompat.RequestPermissions(activity,
@@ -179,7 +177,7 @@ public static class PassengerWebViewSetup
                 var dossier = new Java.IO.File(activity.CacheDir, "photos");
                 dossier.Mkdirs();
                 var fichier = new Java.IO.File(dossier, $"photo_{DateTime.Now:yyyyMMdd_HHmmss}.jpg");
-                global::Android.Net.Uri uri = AndroidX.Core.Content.FileProvider.GetUriForFile(
+                global::Android.Net.Uri uri = FileProvider.GetUriForFile(
                     activity, activity.PackageName + ".fileprovider", fichier);
 
                 intent.PutExtra(MediaStore.ExtraOutput, uri);
