@@ -122,17 +122,17 @@ public sealed class GeolocationBridge : Java.Lang.Object
 })();
 """;
 
-    [global::Android.Webkit.JavascriptInterface]
+    [JavascriptInterface]
     [Java.Interop.Export("position")]
     public void Position(string id, bool hautePrecision, long delaiMs, long ageMaxMs)
         => _ = PositionAsync(id, hautePrecision, delaiMs, ageMaxMs);
 
-    [global::Android.Webkit.JavascriptInterface]
+    [JavascriptInterface]
     [Java.Interop.Export("suivre")]
     public void Suivre(string id, bool hautePrecision)
         => _ = SuivreAsync(id, hautePrecision);
 
-    [global::Android.Webkit.JavascriptInterface]
+    [JavascriptInterface]
     [Java.Interop.Export("arreterSuivi")]
     public void ArreterSuivi(string id)
     {
